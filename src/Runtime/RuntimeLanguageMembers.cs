@@ -1,0 +1,10 @@
+namespace RuntimeCore;
+
+public enum RuntimeLanguageMemberKind
+{
+    Function,
+    Procedure,
+    Statement,
+    Type,
+    Constant
+}

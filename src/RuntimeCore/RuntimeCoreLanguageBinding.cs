@@ -1,0 +1,6 @@
+namespace RuntimeCore;
+
+public sealed record RuntimeCoreLanguageBinding(
+    string RuntimeCoreId,
+    string LanguageId,
+    RuntimeLanguageBinding Binding);
