@@ -17,8 +17,10 @@ public sealed class RuntimeCoreComposer
             throw new ArgumentException("Runtime core collections cannot contain null entries.", nameof(cores));
         }
 
-        _cores = allCores.ToDictionary(
+        _cores = allCores.GroupBy(
             core => ValidateId(core.Definition.Id),
+            StringComparer.OrdinalIgnoreCase).ToDictionary(
+            group => group.Key, group => group.First(),
             StringComparer.OrdinalIgnoreCase);
 
         if (_cores.Count != allCores.Length)
