@@ -63,8 +63,9 @@ public class RuntimeCoreTests
         Assert.Equal(["text", "screen"], plan.IncludedCoreIds);
         Assert.True(plan.UsesGraphics);
         Assert.Equal("c", plan.LanguageId);
-        Assert.False(composer.CreateBuildPlan(["io"], Linux with { LanguageId = "basic" }).UsesGraphics);
-        Assert.Equal("basic", composer.CreateBuildPlan(["io"], Linux with { LanguageId = "basic" }).LanguageId);
+        var basicPlan = composer.CreateBuildPlan(["io"], Linux with { LanguageId = "basic" });
+        Assert.False(basicPlan.UsesGraphics);
+        Assert.Equal("basic", basicPlan.LanguageId);
         Assert.Throws<ArgumentException>(() => composer.CreateBuildPlan(["text"], new RuntimeCoreContext("macOS")));
         Assert.Throws<ArgumentOutOfRangeException>(() => composer.CreateBuildPlan(["text"], Linux with { ScreenWidth = 0 }));
         Assert.Throws<ArgumentOutOfRangeException>(() => composer.CreateBuildPlan(["text"], Linux with { ScreenHeight = 8193 }));
